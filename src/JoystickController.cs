@@ -471,7 +471,7 @@ namespace JoystickAcornUI
             {
                 try
                 {
-                    EnsureIncSlowSequence();
+                    SetMessage(EnsureIncSlowSequence().message);
                 }
                 catch (Exception ex)
                 {
@@ -483,7 +483,7 @@ namespace JoystickAcornUI
             {
                 try
                 {
-                    EnsureContFastSequence();
+                    SetMessage(EnsureContFastSequence().message);
                 }
                 catch (Exception ex)
                 {
