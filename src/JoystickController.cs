@@ -40,6 +40,14 @@ namespace JoystickAcornUI
         private DateTime _lastJogTime = DateTime.MinValue;
         private DateTime _contLastActivityTime = DateTime.MinValue;
         private int? _contActiveEvent = null;
+
+        /// <summary>
+        /// Taken by Stop on the UI thread, by RunContinuousJog on the worker around each change of
+        /// the held jog event and by every skin event call, so the event is never set again after
+        /// Stop released it and the two threads' skin event calls do not overlap.
+        /// </summary>
+        private readonly object _contLock = new();
+
         private DateTime _contStartTime = DateTime.MinValue;
 
         /// <summary>
@@ -104,6 +112,7 @@ namespace JoystickAcornUI
             {
                 // Releases a held continuous jog event, so the machine does not keep moving after
                 // the tool shuts down.
+                lock (_contLock)
                 if (_contActiveEvent.HasValue && _sk != null)
                 {
                     SetSkinEvent(_contActiveEvent.Value, false);
@@ -866,6 +875,7 @@ namespace JoystickAcornUI
 
                             // When the direction reverses, the old event is released before the
                             // new one is set, so both jog directions are never held together.
+                            lock (_contLock)
                             if (nextEvent.HasValue && nextEvent.Value != _contActiveEvent)
                             {
                                 if (_contActiveEvent.HasValue)
@@ -920,6 +930,7 @@ namespace JoystickAcornUI
                                 if (!nextEvent2.HasValue)
                                     break;
 
+                                lock (_contLock)
                                 if (nextEvent2.Value != _contActiveEvent)
                                 {
                                     if (_contActiveEvent.HasValue)
@@ -955,6 +966,7 @@ namespace JoystickAcornUI
                 // CancelExecution is sent, so the axis does not coast on.
                 try
                 {
+                    lock (_contLock)
                     if (_contActiveEvent.HasValue)
                     {
                         SetSkinEvent(_contActiveEvent.Value, false);
@@ -1281,7 +1293,8 @@ namespace JoystickAcornUI
             if (_sk == null)
                 return null;
 
-            return _sk.plc.SetSkinEventState(eventNumber, state ? 1 : 0);
+            lock (_contLock)
+                return _sk.plc.SetSkinEventState(eventNumber, state ? 1 : 0);
         }
 
         private bool GetOutputState(int outputNumber)
