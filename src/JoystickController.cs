@@ -29,7 +29,7 @@ namespace JoystickAcornUI
 
         private AppSettings? _settings;
 
-        private CNCPipe? _sk;
+        private CNCPipe? _pipe;
         private HidDevice? _buttonDevice;
         private HidDevice? _axisDevice;
 
@@ -113,7 +113,7 @@ namespace JoystickAcornUI
                 // Releases a held continuous jog event, so the machine does not keep moving after
                 // the tool shuts down.
                 lock (_contLock)
-                if (_contActiveEvent.HasValue && _sk != null)
+                if (_contActiveEvent.HasValue && _pipe != null)
                 {
                     SetSkinEvent(_contActiveEvent.Value, false);
                     _contActiveEvent = null;
@@ -245,11 +245,11 @@ namespace JoystickAcornUI
                 string dllPath = Path.Combine(_settings.CncPath, "CentroidAPI.dll");
                 Log(File.Exists(dllPath) ? "CentroidAPI.dll gefunden." : "CentroidAPI.dll NICHT gefunden.");
 
-                _sk = new CNCPipe();
+                _pipe = new CNCPipe();
 
                 // CNCPipe can be created without a live control; IsConstructed is the connection
                 // check.
-                if (!_sk.IsConstructed())
+                if (!_pipe.IsConstructed())
                 {
                     Log("Keine Verbindung zu CNC12.");
                     _running = false;
@@ -348,7 +348,7 @@ namespace JoystickAcornUI
                 _buttonDevice = null;
                 _axisDevice = null;
 
-                _sk = null;
+                _pipe = null;
                 _running = false;
             }
         }
@@ -782,7 +782,7 @@ namespace JoystickAcornUI
 
         private void HandleJogEncoder(int xStep)
         {
-            if (xStep == 0 || _sk == null || _settings == null)
+            if (xStep == 0 || _pipe == null || _settings == null)
                 return;
 
             try
@@ -829,7 +829,7 @@ namespace JoystickAcornUI
         /// </summary>
         private void RunContinuousJog(int eventNumber, int firstDirection)
         {
-            if (_settings == null || _sk == null)
+            if (_settings == null || _pipe == null)
                 return;
 
             try
@@ -1244,14 +1244,14 @@ namespace JoystickAcornUI
         {
             try
             {
-                if (_sk == null || _settings == null)
+                if (_pipe == null || _settings == null)
                     return;
 
                 // A negative EventStopUi skips the UI pulse; the job is cancelled in either case.
                 if (_settings.EventStopUi >= 0)
                     PulseSkinEventUi(_settings.EventStopUi, pulseMs);
 
-                _sk.job.CancelExecution();
+                _pipe.job.CancelExecution();
             }
             catch (Exception ex)
             {
@@ -1290,38 +1290,38 @@ namespace JoystickAcornUI
 
         private CNCPipe.ReturnCode? SetSkinEvent(int eventNumber, bool state)
         {
-            if (_sk == null)
+            if (_pipe == null)
                 return null;
 
             lock (_contLock)
-                return _sk.plc.SetSkinEventState(eventNumber, state ? 1 : 0);
+                return _pipe.plc.SetSkinEventState(eventNumber, state ? 1 : 0);
         }
 
         private bool GetOutputState(int outputNumber)
         {
-            if (_sk == null)
+            if (_pipe == null)
                 return false;
 
-            return _sk.plc.GetOutputState(outputNumber);
+            return _pipe.plc.GetOutputState(outputNumber);
         }
 
         private CNCPipe.ReturnCode? JobRunCommand(string command, bool requireCycleStart)
         {
-            if (_sk == null)
+            if (_pipe == null)
                 return null;
 
-            return _sk.job.RunCommand(command, requireCycleStart);
+            return _pipe.job.RunCommand(command, requireCycleStart);
         }
 
         private void SetMessage(string text)
         {
-            if (_sk == null)
+            if (_pipe == null)
                 return;
 
             try
             {
                 // The two numbers are colour values as the message window API expects them.
-                _sk.message_window.AddMessage(text, 0x00800000, 0x0000FFFF);
+                _pipe.message_window.AddMessage(text, 0x00800000, 0x0000FFFF);
             }
             catch { }
         }
