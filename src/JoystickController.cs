@@ -788,11 +788,11 @@ namespace JoystickAcornUI
             try
             {
                 // Output 1082 set means INC (step) mode; cleared means continuous jog.
-                bool slowMode = GetOutputState(1082); // true = INC, false = CONT
+                bool incMode = GetOutputState(1082); // true = INC, false = CONT
 
                 DateTime now = DateTime.UtcNow;
 
-                if (slowMode)
+                if (incMode)
                 {
                     // Rate limit: detents that come within SendIntervalMs of the last sent step
                     // are dropped, not queued.
@@ -839,11 +839,11 @@ namespace JoystickAcornUI
                 _contStartTime = DateTime.UtcNow;
                 _contLastDirection = Math.Sign(firstDirection);
 
-                DateTime lastCnXActivity = GetLatestXActivityUtc();
+                DateTime lastXActivity = GetLatestXActivityUtc();
                 // If there is no activity stamp yet, the idle timer starts now, so the jog does
                 // not stop at once.
-                if (lastCnXActivity == DateTime.MinValue)
-                    lastCnXActivity = DateTime.UtcNow;
+                if (lastXActivity == DateTime.MinValue)
+                    lastXActivity = DateTime.UtcNow;
 
                 if (_settings.DebugContLog)
                 {
@@ -864,9 +864,9 @@ namespace JoystickAcornUI
 
                     DateTime latestX = GetLatestXActivityUtc();
 
-                    if (latestX > lastCnXActivity)
+                    if (latestX > lastXActivity)
                     {
-                        lastCnXActivity = latestX;
+                        lastXActivity = latestX;
 
                         int dir = _latestXDirection;
                         if (dir != 0)
@@ -891,7 +891,7 @@ namespace JoystickAcornUI
                     // Release takes two stages: ContKeepAliveMs with no X activity, then
                     // ContStopTimeoutMs more. Example: 150 and 100 stop about 250 ms after the
                     // last detent.
-                    double idleMs = (DateTime.UtcNow - lastCnXActivity).TotalMilliseconds;
+                    double idleMs = (DateTime.UtcNow - lastXActivity).TotalMilliseconds;
 
                     if (idleMs < _settings.ContKeepAliveMs)
                     {
@@ -914,9 +914,9 @@ namespace JoystickAcornUI
 
                             DateTime latestX2 = GetLatestXActivityUtc();
 
-                            if (latestX2 > lastCnXActivity)
+                            if (latestX2 > lastXActivity)
                             {
-                                lastCnXActivity = latestX2;
+                                lastXActivity = latestX2;
 
                                 int dir2 = _latestXDirection;
 
@@ -1049,15 +1049,15 @@ namespace JoystickAcornUI
             if (_settings == null)
                 return (false, "Keine Einstellungen.");
 
-            var contOk = SetIncContMode(false); // false = CONT
+            var incNow = SetIncContMode(false); // false = CONT
             // SetIncContMode returns the resulting INC state, so true here means it is still in
             // INC. A null result (read failed) does not fail the sequence.
-            if (contOk ?? false) return (false, "CONT Umschaltung hat nicht geklappt, immer noch INC");
+            if (incNow ?? false) return (false, "CONT Umschaltung hat nicht geklappt, immer noch INC");
 
             Thread.Sleep(_settings.ModeSwitchDelayMs);
 
-            var fastOk = SetFastSlowMode(false); // false = Fast
-            if (fastOk ?? false) return (false, "Fast/Slow Umschaltung hat nicht geklappt, immer noch SLOW");
+            var slowNow = SetFastSlowMode(false); // false = Fast
+            if (slowNow ?? false) return (false, "Fast/Slow Umschaltung hat nicht geklappt, immer noch SLOW");
 
             Thread.Sleep(_settings.ModeSwitchDelayMs);
 
@@ -1069,15 +1069,15 @@ namespace JoystickAcornUI
             if (_settings == null)
                 return (false, "Keine Einstellungen.");
 
-            var incOk = SetIncContMode(true); // true = INC
+            var incNow = SetIncContMode(true); // true = INC
             // Here the result is compared with false, so it fails only when the resulting state is
             // definitely CONT; null goes on.
-            if (incOk == false) return (false, "INC Umschaltung hat nicht geklappt, immer noch CONT");
+            if (incNow == false) return (false, "INC Umschaltung hat nicht geklappt, immer noch CONT");
 
             Thread.Sleep(_settings.ModeSwitchDelayMs);
 
-            incOk = SetFastSlowMode(true); // true = Slow
-            if (incOk == false) return (false, "Fast/Slow Umschaltung hat nicht geklappt, immer noch FAST");
+            var slowNow = SetFastSlowMode(true); // true = Slow
+            if (slowNow == false) return (false, "Fast/Slow Umschaltung hat nicht geklappt, immer noch FAST");
 
             Thread.Sleep(_settings.ModeSwitchDelayMs);
 
