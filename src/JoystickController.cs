@@ -788,7 +788,7 @@ namespace JoystickAcornUI
             try
             {
                 // Output 1082 set means INC (step) mode; cleared means continuous jog.
-                bool incMode = GetOutputState(1082); // true = INC, false = CONT
+                bool incMode = IsIncMode();
 
                 DateTime now = DateTime.UtcNow;
 
@@ -1033,14 +1033,12 @@ namespace JoystickAcornUI
         /// </summary>
         private void SyncFastSlowToCurrentIncCont()
         {
-            bool incMode = GetOutputState(1082);   // true = INC
-            bool slowMode = GetOutputState(1094);  // true = Slow
+            bool incMode = IsIncMode();
+            bool slowMode = IsSlowMode();
 
-            bool want = incMode;
-
-            if (slowMode != want)
+            if (slowMode != incMode)
             {
-                SetFastSlowMode(want);
+                SetFastSlowMode(incMode);
             }
         }
 
